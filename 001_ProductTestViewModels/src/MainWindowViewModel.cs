@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using Prism.Commands;
-using Prism.Events;
 using Prism.Mvvm;
 using System;
 using System.Collections.Generic;
@@ -18,8 +17,8 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Threading;
 using System.Collections.ObjectModel;
-using ProductTest.Entitiy;
-using ProductTest.Tools;
+using UsbDemo.Entitiy;
+using UsbDemo.Tools;
 using System.Windows.Media;
 using Prism.Services.Dialogs;
 using System.Configuration;
@@ -259,8 +258,8 @@ namespace ProductTest.ViewModels
         #region 数据查询
         FileStream fs;
         StreamWriter wr;
-        public ObservableCollection<ProductTest.Entitiy.Unique> _QuaryInfos;
-        public ObservableCollection<ProductTest.Entitiy.Unique> QuaryInfos
+        public ObservableCollection<UsbDemo.Entitiy.Unique> _QuaryInfos;
+        public ObservableCollection<UsbDemo.Entitiy.Unique> QuaryInfos
         {
             get { return _QuaryInfos; }
             set
@@ -907,7 +906,7 @@ namespace ProductTest.ViewModels
         {
             try
             {
-                QuaryInfos = new ObservableCollection<ProductTest.Entitiy.Unique>();
+                QuaryInfos = new ObservableCollection<UsbDemo.Entitiy.Unique>();
                 string JsonData = JsonConvert.SerializeObject(new DataInfo() { SnCodeInput = SnCodeInput , IdCodeInput = IdCodeInput });
                 var jsonResult = HttpHelper.HttpPost("QuaryDataInfos", JsonData);
                 List<Unique> uniques = JsonConvert.DeserializeObject<List<Unique>>(jsonResult); //获取请求后替换的值

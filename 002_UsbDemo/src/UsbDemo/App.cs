@@ -9,6 +9,8 @@ using Prism.Ioc;
 
 using System.Windows;
 
+using UsbDemo.Entitiy;
+using UsbDemo.ViewModels;
 using UsbDemo.Views;
 
 namespace UsbDemo
@@ -31,6 +33,8 @@ namespace UsbDemo
                 .Build();
                 return configuration;
             });
+            containerRegistry.RegisterSingleton<EventBus>();
+            containerRegistry.RegisterDialog<Dialog, DialogViewModel>("Dialog");
         }
     }
 }

@@ -14,7 +14,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Prism.Commands;
-using Prism.Events;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
 using System;
@@ -1779,26 +1778,24 @@ namespace UsbDemo.ViewModels
             int readByteNum = 0;
             Application.Current.Dispatcher.Invoke(new Action(() =>
             {
-                // Reads whatever is buffered, as dash-separated uppercase hex (bytes 0x55 0xAA
-                // become "55-AA"), and keeps looping until one chunk contains that pair.
-                while (true)
+                // Reads whatever is buffered, as ASCII text, until the accumulated text holds a
+                // CRLF; a chunk containing NUL, or exactly "EXIT", ends the loop early.
+                do
                 {
                     readByteNum = serialPort.BytesToRead;
                     //读取数据转化为byte数组
                     receivedData = new byte[serialPort.BytesToRead];
                     serialPort.Read(receivedData, 0, receivedData.Length);
-                    // byte转换成16进制的字符串  
-                    StrData = BitConverter.ToString(receivedData, 0).ToUpper();
+                    StrData = Encoding.ASCII.GetString(receivedData);
+                    if (StrData.Contains("\0") || StrData.Equals("EXIT")) break;
                     StrReceiveData += StrData;
-                    if (StrData.Contains("55-AA")) break;
-                }
+                } while (!StrReceiveData.Contains("\r\n"));
                 LogInfos.Add(new LogInfo()
                 {
                     DateTime = DateTime.Now,
                     Message = "接收数据:" + StrReceiveData
                 });
 
-                StrReceiveData = string.Empty;
                 var PendingItem = TestContentInfos?.Where(x => x.TestStatus.Equals("待发送")).FirstOrDefault();
                 if (StrReceiveData.Contains("AT MODE OK") && PendingItem != null)
                 {

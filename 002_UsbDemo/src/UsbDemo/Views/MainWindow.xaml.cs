@@ -21,12 +21,18 @@ namespace UsbDemo.Views
 
         private void _eventBus_OnWinMask(object sender, bool e)
         {
-            if (e)
+            Dispatcher.Invoke(() =>
             {
-            }
-            else
-            {
-            }
+                if (e)
+                {
+                    MaskText.Text = eventBus.MaskMessage;
+                    MaskGrid.Visibility = Visibility.Visible;
+                }
+                else
+                {
+                    MaskGrid.Visibility = Visibility.Collapsed;
+                }
+            });
         }
     }
 }

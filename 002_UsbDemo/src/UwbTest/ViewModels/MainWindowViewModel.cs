@@ -27,8 +27,9 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using UwbTest.Entitiy;
-using UwbTest.Tools;
+using UsbDemo.Entitiy;
+using UsbDemo.Tools;
+using Entitiy = UsbDemo.Entitiy;
 
 namespace UwbTest.ViewModels
 {
