@@ -25,7 +25,7 @@ namespace TagSim
         public string Bat_rate { get; set; } = "80%";
         public string Acceleration { get; set; } = "1.0g";
         public string Distance { get; set; } = "100cm";
-        public string RSSI { get; set; } = "70dbm";
+        public string RSSI { get; set; } = "-70dbm";
         public string FirmwareDir { get; set; } = "firmware";
         /// <summary>Answer the first data block with NAK once, to exercise a resend.</summary>
         public bool NakOnce { get; set; }

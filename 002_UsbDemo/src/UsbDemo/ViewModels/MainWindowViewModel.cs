@@ -1014,6 +1014,13 @@ namespace UsbDemo.ViewModels
 
         private void ExportTestLogToTxt()
         {
+            SaveFileDialog saveFileDialog = new SaveFileDialog();
+            saveFileDialog.Filter = "文本文件|*.txt";
+            saveFileDialog.FileName = DateTime.Now.ToString("yyyyMMddHHmmss") + ".txt";
+            if (saveFileDialog.ShowDialog() == true)
+            {
+                File.WriteAllLines(saveFileDialog.FileName, TestLogInfos.Select(x => x.Message));
+            }
         }
 
         /// <summary>
