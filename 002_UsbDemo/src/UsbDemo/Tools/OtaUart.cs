@@ -22,7 +22,6 @@ namespace UsbDemo.Tools
         private const byte EOT = 0x04;
 
         private readonly string portName;
-        private readonly int baudRate;
         private readonly string fileName;
         private readonly List<byte[]> packets = new List<byte[]>();
         private SerialPort serialPort;
@@ -35,7 +34,6 @@ namespace UsbDemo.Tools
         public OtaUart(string portName, int baudRate, string fileName)
         {
             this.portName = portName;
-            this.baudRate = baudRate;
             this.fileName = fileName;
         }
 
