@@ -2101,7 +2101,7 @@ namespace UsbDemo.ViewModels
                     if (strSplit[i].Equals("OK"))
                     {
                         StrData = strSplit[i].ToString();
-                        var Item = TestContentInfos.Where(x => x.TestStatus.Equals("待发送")).FirstOrDefault();
+                        var Item = TestContentInfos?.Where(x => x.TestStatus.Equals("待发送")).FirstOrDefault();
                         // With nothing pending, return leaves the whole dispatcher action, so any
                         // segments after this one in the same reply are not processed.
                         if (Item == null) return;
@@ -2163,7 +2163,7 @@ namespace UsbDemo.ViewModels
                     if (strSplit[i].Equals("ERR"))
                     {
                         StrData = strSplit[i].ToString();
-                        var Item = TestContentInfos.Where(x => x.TestStatus.Equals("待发送")).FirstOrDefault();
+                        var Item = TestContentInfos?.Where(x => x.TestStatus.Equals("待发送")).FirstOrDefault();
                         if (Item == null) return;
                         // OK in this dialog means the operator did press the key: the test is
                         // logged as failed and the run moves on. Any other answer resends AT+KEY
