@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -13,9 +12,7 @@ namespace UsbDemo.Tests
         [Fact]
         public void AppConfig_HoldsEveryKeyThatLoadConfigReadsAndServerUrl()
         {
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "UsbDemo.sln"))) dir = dir.Parent;
-            string app = Path.Combine(dir.FullName, "002_UsbDemo", "src", "UsbDemo");
+            string app = TestHost.AppDir;
             string viewModel = File.ReadAllText(Path.Combine(app, "ViewModels", "MainWindowViewModel.cs"));
             string loadConfig = viewModel.Substring(viewModel.IndexOf("void LoadConfig"));
             loadConfig = loadConfig.Substring(0, loadConfig.IndexOf("\n        }"));
