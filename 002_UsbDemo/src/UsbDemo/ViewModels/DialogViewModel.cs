@@ -19,6 +19,8 @@ namespace UsbDemo.ViewModels
 
         private Brush brushChange;
 
+        private string title;
+
         public DialogViewModel()
         {
         }
@@ -27,7 +29,7 @@ namespace UsbDemo.ViewModels
 
         public Brush BrushChange { get => brushChange; set { brushChange = value; RaisePropertyChanged(); } }
 
-        public string Title { get; set; }
+        public string Title { get => title; set { title = value; RaisePropertyChanged(); } }
 
         public event Action<IDialogResult> RequestClose;
 

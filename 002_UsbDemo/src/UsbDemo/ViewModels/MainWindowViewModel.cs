@@ -463,9 +463,8 @@ namespace UsbDemo.ViewModels
         private async void Upload(IList slist)
         {
             // For each selected row, creates an OtaUart for that port, reopens the shared port for
-            // upgrade traffic, sends "+++" and starts the upgrade. Any exception, including one
-            // from closing a port that was never opened, ends in a single error box that also
-            // shows the stack trace.
+            // upgrade traffic, sends "+++" and starts the upgrade. Any exception ends in a single
+            // error box that also shows the stack trace.
             try
             {
                 // Starting afresh means OTA events from an earlier batch no longer find their row
@@ -487,15 +486,14 @@ namespace UsbDemo.ViewModels
                     TagUart tagUart = selectedList.ElementAt(i);
                     otaUart = new OtaUart(tagUart.PortName, SelectedBaudRate, FirmwareFilename);
                     otaUart.OnOtaMessage += OtaUart_OnOtaMessage;
-                    // The test-mode port must be released before InitUpdateData opens a new
-                    // SerialPort on the same name; otherwise the open fails and InitUpdateData
-                    // returns false, a result that is ignored here.
-                    serialPort.Close();
-                    // Opens SelectedComName rather than tagUart.PortName, and routes its received
-                    // data to the OtaUart just created. With several rows selected, each pass
-                    // replaces both otaUart and the port, so the port ends up tied to the last
-                    // one.
-                    InitUpdateData();
+                    // The test-mode port, if one was opened, must be released before
+                    // InitUpdateData opens a new SerialPort on the same name; otherwise the open
+                    // fails and InitUpdateData returns false, a result that is ignored here.
+                    serialPort?.Close();
+                    // Opens the row's port and routes its received data to the OtaUart just
+                    // created. With several rows selected, each pass replaces both otaUart and the
+                    // port, so the port ends up tied to the last one.
+                    InitUpdateData(tagUart.PortName);
                     if (otaUart.Init())
                     {
                         // The "+++" string goes out over the shared port object through
@@ -549,7 +547,7 @@ namespace UsbDemo.ViewModels
 
         private void OtaFinished(OtaUartEventArgs e)
         {
-            // Marks the port's row as done (Status 1). When the number of rows in TagList with
+            // Marks the port's row as done (Status 1). When the number of this batch's rows with
             // Status 1 equals the number of ports still in the worker map, IsCanChange is set true
             // to re-enable the controls.
             Application.Current.Dispatcher.Invoke(new Action(() =>
@@ -559,7 +557,7 @@ namespace UsbDemo.ViewModels
                 // Example: two ports upgrading, and the first finishes. One row has Status 1
                 // against a map count of 2, so the controls stay locked until the second port also
                 // reports Finished.
-                int count = TagList.Where(taguart => taguart.Status == 1).Count();
+                int count = TagUartWorkerDic.Values.Where(taguart => taguart.Status == 1).Count();
                 if (count == TagUartWorkerDic.Count)
                 {
                     IsCanChange = true;
@@ -610,7 +608,7 @@ namespace UsbDemo.ViewModels
                 TagUartWorkerDic[e.PortName].Status = 0;
                 TagUartWorkerDic[e.PortName].Msg = e.Message;
                 TagUartWorkerDic.Remove(e.PortName);
-                int count = TagList.Where(taguart => taguart.Status == 1).Count();
+                int count = TagUartWorkerDic.Values.Where(taguart => taguart.Status == 1).Count();
                 if (count == TagUartWorkerDic.Count)
                 {
                     IsCanChange = true;
@@ -731,14 +729,14 @@ namespace UsbDemo.ViewModels
         /// <returns></returns>
         private bool CheckUpdateFile(string FilePath)
         {
-            // Reads the whole file, but only the first four bytes are used. A file shorter than
-            // four bytes makes buffer[i] throw IndexOutOfRangeException, which propagates to the
-            // caller.
-            FileStream fileStream = new FileStream(FilePath, FileMode.Open, FileAccess.Read);
-            BinaryReader TestFileHeader = new BinaryReader(fileStream);
+            // Reads the whole file, but only the first four bytes are used; a file shorter than
+            // four bytes is rejected. The file is closed when the check returns.
+            using FileStream fileStream = new FileStream(FilePath, FileMode.Open, FileAccess.Read);
+            using BinaryReader TestFileHeader = new BinaryReader(fileStream);
             int length = (int)fileStream.Length;
             byte[] buffer = new byte[length];
             buffer = TestFileHeader.ReadBytes(length);
+            if (buffer.Length < 4) return false;
             string strFileHeader = string.Empty;
             // Concatenates the four bytes as uppercase two-digit hex without separators; for
             // example the bytes 0A 1B 2C 3D become "0A1B2C3D".
@@ -1600,12 +1598,13 @@ namespace UsbDemo.ViewModels
         /// <summary>
         /// 初始化升级用SerialPort对象
         /// </summary>
-        private bool InitUpdateData()
+        private bool InitUpdateData(string portName)
         {
-            // Same settings as InitIniData, but received data goes to the current otaUart's
-            // handler, so otaUart must be assigned before this is called, as Upload does.
+            // Same settings as InitIniData, but on the given port, and received data goes to the
+            // current otaUart's handler, so otaUart must be assigned before this is called, as
+            // Upload does.
             serialPort = new SerialPort();
-            serialPort.PortName = SelectedComName;
+            serialPort.PortName = portName;
             serialPort.BaudRate = SelectedSelfBaudRate;
             serialPort.DataBits = 8;
             serialPort.StopBits = StopBits.One;
@@ -1786,10 +1785,12 @@ namespace UsbDemo.ViewModels
             Application.Current.Dispatcher.Invoke(new Action(() =>
             {
                 // Reads whatever is buffered, as ASCII text, until the accumulated text holds a
-                // CRLF; a chunk containing NUL, or exactly "EXIT", ends the loop early.
+                // CRLF; a chunk containing NUL, or exactly "EXIT", ends the loop early. With nothing
+                // left to read, a partial line stays in StrReceiveData for the next event.
                 do
                 {
                     readByteNum = serialPort.BytesToRead;
+                    if (readByteNum == 0) return;
                     //读取数据转化为byte数组
                     receivedData = new byte[serialPort.BytesToRead];
                     serialPort.Read(receivedData, 0, receivedData.Length);
@@ -1824,10 +1825,9 @@ namespace UsbDemo.ViewModels
                     if (StrData.Length >= 2 && StrData.Substring(StrData.Length - 2, 2).Equals("\r\n"))
                         StrData = StrData.Substring(0, StrData.Length - 2);
                 }
-                // The split is on '\r' only, so every segment after the first still starts with
-                // '\n'. The Contains tests below are unaffected, but the exact Equals("OK") and
-                // Equals("ERR") tests match only a segment without that prefix.
-                string[] strSplit = StrData.Split('\r');
+                // One segment per CRLF-ended line, so the exact Equals("OK") and Equals("ERR") tests
+                // also match a line that follows another.
+                string[] strSplit = StrData.Split("\r\n");
                 string StrParams = string.Empty;
 
                 // Branches are independent ifs, so one line can trigger several branches. Each

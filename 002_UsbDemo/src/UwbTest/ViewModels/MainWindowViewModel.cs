@@ -875,12 +875,12 @@ namespace UwbTest.ViewModels
 					otaUart = new OtaUart(taguart.PortName, SelectedBaudRate, FirmwareFilename);
 					otaUart.OnOtaMessage += OtaUart_OnOtaMessage;
 					#region 关闭串口
-					// Closing detaches the test handler's port, so Serial_Received stops parsing
-					// before the upload handler takes over.
-					serialPort.Close();
+					// Closing detaches the test handler's port, if one was opened, so
+					// Serial_Received stops parsing before the upload handler takes over.
+					serialPort?.Close();
 					#endregion
 					#region 开启升级标识
-					InitUpdateData();
+					InitUpdateData(taguart.PortName);
 					#endregion
 					if (otaUart.Init())
 					{
@@ -952,7 +952,7 @@ namespace UwbTest.ViewModels
 				TagUartWorkerDic[e.PortName].Status = 1;
 
 				TagUartWorkerDic[e.PortName].Msg = string.Empty;
-				if (TagList.Where(taguart =>
+				if (TagUartWorkerDic.Values.Where(taguart =>
 				{
 					return taguart.Status == 1;
 				}).Count() == TagUartWorkerDic.Count)
@@ -1007,7 +1007,7 @@ namespace UwbTest.ViewModels
 				TagUartWorkerDic[e.PortName].Status = 0;
 				TagUartWorkerDic[e.PortName].Msg = e.Message;
 				TagUartWorkerDic.Remove(e.PortName);
-                if (TagList.Where(taguart =>
+                if (TagUartWorkerDic.Values.Where(taguart =>
                 {
                     return taguart.Status == 1;
                 }).Count() == TagUartWorkerDic.Count)
@@ -1223,8 +1223,8 @@ namespace UwbTest.ViewModels
         {
             // Reads the whole file and accepts it only if its first four bytes, written as
             // uppercase two-digit hex, match one of four fixed signatures.
-            FileStream fileReadStream = new FileStream(FilePath, FileMode.Open, FileAccess.Read);
-            BinaryReader binaryReader = new BinaryReader(fileReadStream);
+            using FileStream fileReadStream = new FileStream(FilePath, FileMode.Open, FileAccess.Read);
+            using BinaryReader binaryReader = new BinaryReader(fileReadStream);
             long FileSize = fileReadStream.Length;
             Byte[] FileBytes = new Byte[FileSize];
             FileBytes = binaryReader.ReadBytes((int)FileSize);
@@ -1901,13 +1901,13 @@ namespace UwbTest.ViewModels
 		/// <summary>
 		/// 初始化升级串口
 		/// </summary>
-		private bool InitUpdateData()
+		private bool InitUpdateData(string portName)
 		{
-			// Same settings as InitIniData, but incoming bytes go to the current otaUart's
-			// handler, so otaUart must already be set.
+			// Same settings as InitIniData, but on the given port, and incoming bytes go to the
+			// current otaUart's handler, so otaUart must already be set.
 			serialPort = new SerialPort();
 			//com_set--串口号
-			serialPort.PortName = SelectedComName;
+			serialPort.PortName = portName;
 			//波特率--界面选择
 			serialPort.BaudRate = SelectedSelfBaudRate;
 			//数据位--位数
@@ -2282,9 +2282,11 @@ namespace UwbTest.ViewModels
 			{
 				// Keeps reading whatever is buffered until the accumulated text holds a CRLF; a
 				// chunk containing NUL, or exactly "EXIT", ends the loop early and is not added.
+				// With nothing left to read, a partial line stays for the next event.
 				do
 				{
 					readByteNum = serialPort.BytesToRead;
+					if (readByteNum == 0) return;
 					receivedData = new byte[serialPort.BytesToRead];
 					serialPort.Read(receivedData, 0, receivedData.Length);
 					strdata = System.Text.Encoding.ASCII.GetString(receivedData);
@@ -2332,9 +2334,9 @@ namespace UwbTest.ViewModels
 					}
 				}
 
-				// Splitting on '\r' gives one segment per line; each matched pattern below logs
+				// Splitting on CRLF gives one segment per line; each matched pattern below logs
 				// its fields and advances the queue.
-				string[] ReceiveStrData = strdata.Split('\r');
+				string[] ReceiveStrData = strdata.Split("\r\n");
 
 				for (int i = 0; i < ReceiveStrData.Length; i++)
 				{
@@ -2577,7 +2579,7 @@ namespace UwbTest.ViewModels
                     if (ReceiveStrData[i].Equals("OK"))
 					{
 						var TestData = ReceiveStrData[i].ToString();
-						var Item = TestContentInfos.Where(x => x.TestStatus.Equals("待发送")).FirstOrDefault();
+						var Item = TestContentInfos?.Where(x => x.TestStatus.Equals("待发送")).FirstOrDefault();
 						if (Item == null)
 						{
 							// With nothing pending, the handler returns and the remaining segments
@@ -2634,7 +2636,7 @@ namespace UwbTest.ViewModels
 						var TestData = ReceiveStrData[i].ToString();
 						// ERR is matched against the pending command to decide between failing it,
 						// skipping it or retrying it.
-						var Item = TestContentInfos.Where(x => x.TestStatus.Equals("待发送")).FirstOrDefault();
+						var Item = TestContentInfos?.Where(x => x.TestStatus.Equals("待发送")).FirstOrDefault();
 
 						if (Item == null)
 						{
