@@ -503,8 +503,8 @@ namespace ProductTest.ViewModels
         /// <returns></returns>
         bool CheckUpdateFile(string FilePath)
         {
-            FileStream ReadTFtaStrem = new FileStream(FilePath, FileMode.Open, FileAccess.Read);
-            BinaryReader reader = new BinaryReader(ReadTFtaStrem);
+            using FileStream ReadTFtaStrem = new FileStream(FilePath, FileMode.Open, FileAccess.Read);
+            using BinaryReader reader = new BinaryReader(ReadTFtaStrem);
             int nFileLen = (int)ReadTFtaStrem.Length;
             byte[] readBuff = new byte[nFileLen];
             readBuff = reader.ReadBytes(nFileLen);
@@ -565,8 +565,8 @@ namespace ProductTest.ViewModels
             #region 读取升级文件
 
 
-            FileStream ReadTFtaStrem = new FileStream(fwFileName.Replace("\r\n", ""), FileMode.Open, FileAccess.Read);
-            BinaryReader reader = new BinaryReader(ReadTFtaStrem);
+            using FileStream ReadTFtaStrem = new FileStream(fwFileName.Replace("\r\n", ""), FileMode.Open, FileAccess.Read);
+            using BinaryReader reader = new BinaryReader(ReadTFtaStrem);
             int nFileLen = (int)ReadTFtaStrem.Length;
             byte[] readBuff = new byte[nFileLen];
             readBuff = reader.ReadBytes(nFileLen);
@@ -1148,7 +1148,7 @@ namespace ProductTest.ViewModels
             ComList = new ObservableCollection<string>(SerialPortHelper.GetLocalComList());
             if (ComList.Count > 0)
             {
-                SelectedComNameIndex = 1;
+                SelectedComNameIndex = 0;
             }
         }
         #endregion
@@ -1217,6 +1217,7 @@ namespace ProductTest.ViewModels
                     }
                     string logFileName = logFilePath + "\\TestLog" + System.DateTime.Now.ToString("yyyyMMdd") + ".txt";
 
+                    wr?.Close();
                     fs = new FileStream(logFileName, FileMode.Append);
                     wr = new StreamWriter(fs);
                     //开始删除数据
@@ -1542,21 +1543,22 @@ namespace ProductTest.ViewModels
                 {
                     LastDateTime = DateTime.Now;
                     readByteNum = serialPort.BytesToRead;
+                    if (readByteNum == 0) return;
                     receivedData = new byte[serialPort.BytesToRead];
                     serialPort.Read(receivedData, 0, receivedData.Length);
                     s = Encoding.ASCII.GetString(receivedData);
+                    StrReceiveData = StrReceiveData + s;
 
                     if (s.Contains("\0") || (s.Equals("EXIT") || StrReceiveData.Contains((char)0x06) || StrReceiveData.Contains((char)0x15) || StrReceiveData.Contains((char)0x18)))
                     {
                         break;
                     }
-                    StrReceiveData = StrReceiveData + s;
                 }
                 while (!StrReceiveData.Contains("\r\n"));
 
                 LogInfos.Add(new LogInfo() { DateTime = System.DateTime.Now, Message = "接收数据:" + StrReceiveData });
 
-                var PendingItem = TestContentInfos.Where(x => x.TestStatus.Equals("待发送")).FirstOrDefault();
+                var PendingItem = TestContentInfos?.Where(x => x.TestStatus.Equals("待发送")).FirstOrDefault();
                 if (StrReceiveData.Contains("AT MODE OK") && PendingItem != null)
                 {
                     PendingItem.TestStatus = "已发送";
@@ -1593,7 +1595,7 @@ namespace ProductTest.ViewModels
                 }
 
 
-                string[] msgs = s.Split('\r');
+                string[] msgs = s.Split("\r\n");
                 for (int i = 0; i < msgs.Length; i++)
                 {
                     if (msgs[i].Contains("Charge_vol"))
@@ -1822,7 +1824,7 @@ namespace ProductTest.ViewModels
                     if (msgs[i].Equals("OK"))
                     {
                         s = msgs[i].ToString();
-                        var Item = TestContentInfos.Where(x => x.TestStatus.Equals("待发送")).FirstOrDefault();
+                        var Item = TestContentInfos?.Where(x => x.TestStatus.Equals("待发送")).FirstOrDefault();
                         if (Item == null)
                         {
                             return;
@@ -1880,7 +1882,7 @@ namespace ProductTest.ViewModels
                     if (msgs[i].Equals("ERR"))
                     {
                         s = msgs[i].ToString();
-                        var Item = TestContentInfos.Where(x => x.TestStatus.Equals("待发送")).FirstOrDefault();
+                        var Item = TestContentInfos?.Where(x => x.TestStatus.Equals("待发送")).FirstOrDefault();
                         if (Item == null)
                         {
                             return;
