@@ -32,7 +32,7 @@ namespace UsbDemo.Tests
             {
                 var dir = new DirectoryInfo(AppContext.BaseDirectory);
                 while (!File.Exists(Path.Combine(dir.FullName, "UsbDemo.sln"))) dir = dir.Parent;
-                return Path.Combine(dir.FullName, "002_UsbDemo", "src", "UsbDemo");
+                return Path.Combine(dir.FullName, "src", "UsbDemo");
             }
         }
 
