@@ -474,22 +474,22 @@ namespace ProductTest.ViewModels
         {
             if (IsSerialPortOpen())
             {
-                Microsoft.Win32.OpenFileDialog dofile = new Microsoft.Win32.OpenFileDialog();
-                dofile.Filter = "Tag标签程序(*.bin)|*.bin";
-                bool? dlgReturnValue = dofile.ShowDialog();
-                if (dlgReturnValue == true && File.Exists(dofile.FileName))
+                Microsoft.Win32.OpenFileDialog fileDialog = new Microsoft.Win32.OpenFileDialog();
+                fileDialog.Filter = "Tag标签程序(*.bin)|*.bin";
+                bool? dlgReturnValue = fileDialog.ShowDialog();
+                if (dlgReturnValue == true && File.Exists(fileDialog.FileName))
                 {
 
-                    if (!CheckUpdateFile(dofile.FileName))
+                    if (!CheckUpdateFile(fileDialog.FileName))
                     {
                         MessageBox.Show("升级文件不是标准标签文件");
                         return;
                     }
 
-                    int flag = dofile.FileName.Length / 2;
-                    FwFileName = dofile.FileName.Insert(flag, "\r\n");
+                    int pos = fileDialog.FileName.Length / 2;
+                    FwFileName = fileDialog.FileName.Insert(pos, "\r\n");
 
-                    ShortFwFileName = dofile.SafeFileName;
+                    ShortFwFileName = fileDialog.SafeFileName;
                 }
 
             }
@@ -503,11 +503,10 @@ namespace ProductTest.ViewModels
         /// <returns></returns>
         bool CheckUpdateFile(string FilePath)
         {
-            using FileStream ReadTFtaStrem = new FileStream(FilePath, FileMode.Open, FileAccess.Read);
-            using BinaryReader reader = new BinaryReader(ReadTFtaStrem);
-            int nFileLen = (int)ReadTFtaStrem.Length;
-            byte[] readBuff = new byte[nFileLen];
-            readBuff = reader.ReadBytes(nFileLen);
+            using FileStream fileStream = new FileStream(FilePath, FileMode.Open, FileAccess.Read);
+            using BinaryReader reader = new BinaryReader(fileStream);
+            int nFileLen = (int)fileStream.Length;
+            byte[] readBuff = reader.ReadBytes(nFileLen);
             string header = string.Empty;
             for (int i = 0; i <=3; i++)
             {
@@ -559,29 +558,28 @@ namespace ProductTest.ViewModels
 
             UpdateDataList = new ObservableCollection<UpdateData>();
             List<Byte> SendByteList = new List<byte>();
-            List<Byte> NLenByteList = new List<byte>();
+            List<Byte> CrcByteList = new List<byte>();
             int UpdateSeqNum = 1;
 
             #region 读取升级文件
 
 
-            using FileStream ReadTFtaStrem = new FileStream(fwFileName.Replace("\r\n", ""), FileMode.Open, FileAccess.Read);
-            using BinaryReader reader = new BinaryReader(ReadTFtaStrem);
-            int nFileLen = (int)ReadTFtaStrem.Length;
-            byte[] readBuff = new byte[nFileLen];
-            readBuff = reader.ReadBytes(nFileLen);
+            using FileStream fileStream = new FileStream(fwFileName.Replace("\r\n", ""), FileMode.Open, FileAccess.Read);
+            using BinaryReader reader = new BinaryReader(fileStream);
+            int nFileLen = (int)fileStream.Length;
+            byte[] readBuff = reader.ReadBytes(nFileLen);
 
             #endregion
 
             #region 读取升级文件
             SendByteList = new List<byte>();
-            NLenByteList = new List<byte>();
+            CrcByteList = new List<byte>();
             int SeqNo = 0;
             Byte fun = 0x01;
             byte[] buff;
-            byte[] TFtaBuff;
-            Byte level = SerialPortHelper.Uint16ToSingleByte(SeqNo);
-            Byte nLevel = SerialPortHelper.Uint16ToSingleByte(255 - SeqNo);
+            byte[] blockBuff;
+            Byte seqByte = SerialPortHelper.Uint16ToSingleByte(SeqNo);
+            Byte seqComplementByte = SerialPortHelper.Uint16ToSingleByte(255 - SeqNo);
 
             byte[] bytes = Encoding.ASCII.GetBytes(ShortFwFileName);
             //末尾加个0，代表字符串结束
@@ -593,18 +591,18 @@ namespace ProductTest.ViewModels
             byte[] RestLengthByte = SerialPortHelper.AppandRestLength(bytes, byteslength, 128, 0x00);
 
             SendByteList.Add(fun);
-            SendByteList.Add(level);
-            SendByteList.Add(nLevel);
+            SendByteList.Add(seqByte);
+            SendByteList.Add(seqComplementByte);
 
-            NLenByteList.AddRange(bytes);
-            NLenByteList.AddRange(byteslength);
-            NLenByteList.AddRange(RestLengthByte);
+            CrcByteList.AddRange(bytes);
+            CrcByteList.AddRange(byteslength);
+            CrcByteList.AddRange(RestLengthByte);
 
             SendByteList.AddRange(bytes);
             SendByteList.AddRange(byteslength);
             SendByteList.AddRange(RestLengthByte);
 
-            buff = SerialPortHelper.CRC16_modbus(NLenByteList.ToArray()).Reverse().ToArray();
+            buff = SerialPortHelper.CRC16_modbus(CrcByteList.ToArray()).Reverse().ToArray();
 
 
             SendByteList.AddRange(buff);
@@ -622,29 +620,29 @@ namespace ProductTest.ViewModels
                 }
 
                 fun = 0x02;
-                level = SerialPortHelper.Uint16ToSingleByte(SeqNo);
-                nLevel = SerialPortHelper.Uint16ToSingleByte(255 - SeqNo);
+                seqByte = SerialPortHelper.Uint16ToSingleByte(SeqNo);
+                seqComplementByte = SerialPortHelper.Uint16ToSingleByte(255 - SeqNo);
 
 
-                TFtaBuff = readBuff.Skip((j - 1) * 1024).Take(1024).ToArray();
+                blockBuff = readBuff.Skip((j - 1) * 1024).Take(1024).ToArray();
 
                 SendByteList = new List<byte>();
-                NLenByteList = new List<byte>();
+                CrcByteList = new List<byte>();
                 SendByteList.Add(fun);
-                SendByteList.Add(level);
-                SendByteList.Add(nLevel);
-                SendByteList.AddRange(TFtaBuff);
-                NLenByteList.AddRange(TFtaBuff);
+                SendByteList.Add(seqByte);
+                SendByteList.Add(seqComplementByte);
+                SendByteList.AddRange(blockBuff);
+                CrcByteList.AddRange(blockBuff);
 
-                if (TFtaBuff.Length < 1024)
+                if (blockBuff.Length < 1024)
                 {
 
-                    RestLengthByte = SerialPortHelper.AppandRestLength(TFtaBuff, null, 1024, 0x1A);
+                    RestLengthByte = SerialPortHelper.AppandRestLength(blockBuff, null, 1024, 0x1A);
                     SendByteList.AddRange(RestLengthByte);
-                    NLenByteList.AddRange(RestLengthByte);
+                    CrcByteList.AddRange(RestLengthByte);
                 }
 
-                buff = SerialPortHelper.CRC16_modbus(NLenByteList.ToArray()).Reverse().ToArray();
+                buff = SerialPortHelper.CRC16_modbus(CrcByteList.ToArray()).Reverse().ToArray();
                 SendByteList.AddRange(buff);
                 UpdateDataList.Add(new UpdateData() { SeqNum = UpdateSeqNum, BarraySendData = SendByteList.ToArray(), SendFlag = "未发送" });
                 UpdateSeqNum++;
@@ -676,18 +674,18 @@ namespace ProductTest.ViewModels
             SendByteList = new List<byte>();
             fun = 0x01;
             SendByteList.Add(fun);
-            level = SerialPortHelper.Uint16ToSingleByte(SeqNo);
-            nLevel = SerialPortHelper.Uint16ToSingleByte(255 - SeqNo);
+            seqByte = SerialPortHelper.Uint16ToSingleByte(SeqNo);
+            seqComplementByte = SerialPortHelper.Uint16ToSingleByte(255 - SeqNo);
             RestLengthByte = SerialPortHelper.AppandRestLength(null, null, 128, 0x00);
             SendByteList = new List<byte>();
-            NLenByteList = new List<byte>();
+            CrcByteList = new List<byte>();
             SendByteList.Add(fun);
-            SendByteList.Add(level);
-            SendByteList.Add(nLevel);
+            SendByteList.Add(seqByte);
+            SendByteList.Add(seqComplementByte);
 
             SendByteList.AddRange(RestLengthByte);
-            NLenByteList.AddRange(RestLengthByte);
-            buff = SerialPortHelper.CRC16_modbus(NLenByteList.ToArray()).Reverse().ToArray();
+            CrcByteList.AddRange(RestLengthByte);
+            buff = SerialPortHelper.CRC16_modbus(CrcByteList.ToArray()).Reverse().ToArray();
 
             SendByteList.AddRange(buff);
             UpdateDataList.Add(new UpdateData() { SeqNum = UpdateSeqNum, BarraySendData = SendByteList.ToArray(), SendFlag = "未发送" });
@@ -1763,8 +1761,8 @@ namespace ProductTest.ViewModels
                             var temp = ArrMessage.Split('=');
                             if (temp[0].Equals("Distance"))
                             {
-                                double Distance = double.Parse(temp[1].Replace("cm", ""));
-                                if (Distance >= DistanceLow && Distance <= DistanceHigh)
+                                double DistanceData = double.Parse(temp[1].Replace("cm", ""));
+                                if (DistanceData >= DistanceLow && DistanceData <= DistanceHigh)
                                 {
                                     ShowMessageTestLogInfo(true, temp[0], temp[1]);
                                 }
@@ -1775,8 +1773,8 @@ namespace ProductTest.ViewModels
                             }
                             if (temp[0].Equals("RSSI"))
                             {
-                                double RSSIn = double.Parse(temp[1].Replace("dbm", ""));
-                                if (RSSIn >= RSSILow && RSSIn <= RSSIHigh)
+                                double RSSIData = double.Parse(temp[1].Replace("dbm", ""));
+                                if (RSSIData >= RSSILow && RSSIData <= RSSIHigh)
                                 {
                                     ShowMessageTestLogInfo(true, temp[0], temp[1]);
                                 }
@@ -1803,8 +1801,8 @@ namespace ProductTest.ViewModels
                     if (msgs[i].Contains("Acceleration="))
                     {
                         s = msgs[i].Split('=')[1];
-                        double Acceleration = double.Parse(s.Replace("g", ""));
-                        if (Acceleration >= AccelerationLow && Acceleration <= AccelerationHigh)
+                        double AccelerationData = double.Parse(s.Replace("g", ""));
+                        if (AccelerationData >= AccelerationLow && AccelerationData <= AccelerationHigh)
                         {
                             ShowMessageTestLogInfo(true, "Acceleration", s);
                         }
