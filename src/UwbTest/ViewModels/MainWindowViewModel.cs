@@ -1136,7 +1136,7 @@ namespace UwbTest.ViewModels
 			Assembly assem = System.Reflection.Assembly.GetEntryAssembly();
 
 			// Appends the entry assembly's version number to the window title.
-			Title = $"{"UWB定位标签产测上位机"}" + $"  版本号: {assem.GetName().Version}";
+			Title = "UWB定位标签产测上位机" + $"  版本号: {assem.GetName().Version}";
 
 			#endregion
 			#region 测试定时器
@@ -1209,8 +1209,8 @@ namespace UwbTest.ViewModels
                         {
                             // Inserts a line break at the midpoint of the full path for display; a
                             // 41-character path splits after 20 characters.
-                            int fileSize = fileDialog.FileName.Length / 2;
-                            FwFileName = fileDialog.FileName.Insert(fileSize, "\r\n");
+                            int pos = fileDialog.FileName.Length / 2;
+                            FwFileName = fileDialog.FileName.Insert(pos, "\r\n");
                             ShortFwFileName = fileDialog.SafeFileName;
                         }
                     }
@@ -1226,8 +1226,7 @@ namespace UwbTest.ViewModels
             using FileStream fileReadStream = new FileStream(FilePath, FileMode.Open, FileAccess.Read);
             using BinaryReader binaryReader = new BinaryReader(fileReadStream);
             long FileSize = fileReadStream.Length;
-            Byte[] FileBytes = new Byte[FileSize];
-            FileBytes = binaryReader.ReadBytes((int)FileSize);
+            Byte[] FileBytes = binaryReader.ReadBytes((int)FileSize);
             // Files shorter than four bytes are rejected before indexing.
             if (FileBytes.Length < 4)
             {
@@ -2352,43 +2351,43 @@ namespace UwbTest.ViewModels
 						{
 							// Fields look like name=value; for "Charge_vol=4.8V" the "V" is
 							// removed and 4.8 is compared with the window.
-							var County = Data.Split('=');
-							if (County[0].Equals("LED"))
+							var nameValue = Data.Split('=');
+							if (nameValue[0].Equals("LED"))
 							{
 								// LED is checked by text: only "OK" passes.
-								if (County[1].Equals("OK"))
+								if (nameValue[1].Equals("OK"))
 								{
-									ShowMessageTestLogInfo(true, County[0], County[1]);
+									ShowMessageTestLogInfo(true, nameValue[0], nameValue[1]);
 								}
 								else
 								{
-									ShowMessageTestLogInfo(false, County[0], County[1]);
+									ShowMessageTestLogInfo(false, nameValue[0], nameValue[1]);
 								}
 							}
 
-							if (County[0].Equals("Charge_vol"))
+							if (nameValue[0].Equals("Charge_vol"))
 							{
-								double tmpVolt = double.Parse(County[1].Replace("V", ""));
+								double tmpVolt = double.Parse(nameValue[1].Replace("V", ""));
 								if (tmpVolt >= Charge_volLow && tmpVolt <= Charge_volHigh)
 								{
-									ShowMessageTestLogInfo(true, County[0], County[1]);
+									ShowMessageTestLogInfo(true, nameValue[0], nameValue[1]);
 								}
 								else
 								{
-									ShowMessageTestLogInfo(false, County[0], County[1]);
+									ShowMessageTestLogInfo(false, nameValue[0], nameValue[1]);
 								}
 							}
-							if (County[0].Equals("Charge_cur"))
+							if (nameValue[0].Equals("Charge_cur"))
 							{
 
-								double tmpCurr = double.Parse(County[1].Replace("mA", ""));
+								double tmpCurr = double.Parse(nameValue[1].Replace("mA", ""));
 								if (tmpCurr >= Charge_curLow && tmpCurr <= Charge_curHigh)
 								{
-									ShowMessageTestLogInfo(true, County[0], County[1]);
+									ShowMessageTestLogInfo(true, nameValue[0], nameValue[1]);
 								}
 								else
 								{
-									ShowMessageTestLogInfo(false, County[0], County[1]);
+									ShowMessageTestLogInfo(false, nameValue[0], nameValue[1]);
 								}
 							}
 						}
@@ -2403,8 +2402,8 @@ namespace UwbTest.ViewModels
                     {
 						// Takes the text after the first '='; outside a test run it only updates
 						// IdCode.
-						var itcode = ReceiveStrData[i].Split('=')[1];
-						IdCode = itcode;
+						var macId = ReceiveStrData[i].Split('=')[1];
+						IdCode = macId;
 						if (TestContentInfos!=null) 
 						{
 							TestContentInfos.Where(x => x.TestStatus.Equals("待发送")).FirstOrDefault().TestStatus = "已发送";
@@ -2414,9 +2413,9 @@ namespace UwbTest.ViewModels
 					if (ReceiveStrData[i].Contains("FreqLevel="))
 					{
 						// The FreqLevel value replaces SnCode and is logged as OK.
-						var syscode = ReceiveStrData[i].Split('=')[1];
-						SnCode = syscode;
-                        ShowMessageTestLogInfo(true, "FreqLevel", syscode);
+						var freqLevel = ReceiveStrData[i].Split('=')[1];
+						SnCode = freqLevel;
+                        ShowMessageTestLogInfo(true, "FreqLevel", freqLevel);
 
                         TestContentInfos.Where(x => x.TestStatus.Equals("待发送")).FirstOrDefault().TestStatus = "已发送";
                         UpdateSendData();
@@ -2428,14 +2427,14 @@ namespace UwbTest.ViewModels
 						var TestData = ReceiveStrData[i].Split(',');
 						foreach (var dataItem in TestData)
 						{
-							var Item1 = dataItem.Split('=');
-							if (Item1[0].Equals("Bat_vol"))
+							var nameValue = dataItem.Split('=');
+							if (nameValue[0].Equals("Bat_vol"))
 							{
-								ShowMessageTestLogInfo(true, "Bat_vol", Item1[1]);
+								ShowMessageTestLogInfo(true, "Bat_vol", nameValue[1]);
 							}
 							else
 							{
-								ShowMessageTestLogInfo(true, "Bat_rate", Item1[1]);
+								ShowMessageTestLogInfo(true, "Bat_rate", nameValue[1]);
 							}
 						}
 						TestContentInfos.Where(x => x.TestStatus.Equals("待发送")).FirstOrDefault().TestStatus = "已发送";
@@ -2458,8 +2457,8 @@ namespace UwbTest.ViewModels
 					if (ReceiveStrData[i].Contains("WORKMODE="))
 					{
 						// The work mode value is logged as OK without a range check.
-						var County = ReceiveStrData[i].Split('=')[1];
-						ShowMessageTestLogInfo(true, "WORKMODE", County);
+						var workMode = ReceiveStrData[i].Split('=')[1];
+						ShowMessageTestLogInfo(true, "WORKMODE", workMode);
 
                         TestContentInfos.Where(x => x.TestStatus.Equals("待发送")).FirstOrDefault().TestStatus = "已发送";
                         UpdateSendData();
@@ -2469,32 +2468,32 @@ namespace UwbTest.ViewModels
 						var TestData = ReceiveStrData[i].Split(',');
 						foreach (var Data in TestData)
 						{
-							var County = Data.Split('=');
-							if (County[0].Equals("Discharge_vol"))
+							var nameValue = Data.Split('=');
+							if (nameValue[0].Equals("Discharge_vol"))
 							{
 								// For "Discharge_vol=3.7V" the V is dropped and 3.7 is checked
 								// against the discharge-voltage window.
-								double tmpVolt = double.Parse(County[1].Replace("V", ""));
+								double tmpVolt = double.Parse(nameValue[1].Replace("V", ""));
 								if (tmpVolt >= DisCharge_volLow && tmpVolt <= DisCharge_volHigh)
 								{
-									ShowMessageTestLogInfo(true, County[0], County[1]);
+									ShowMessageTestLogInfo(true, nameValue[0], nameValue[1]);
 								}
 								else
 								{
-									ShowMessageTestLogInfo(false, County[0], County[1]);
+									ShowMessageTestLogInfo(false, nameValue[0], nameValue[1]);
 								}
 							}
-							if (County[0].Equals("Discharge_cur"))
+							if (nameValue[0].Equals("Discharge_cur"))
 							{
 								// Current readings lose their "mA" suffix before the range check.
-								double tmpCurr = double.Parse(County[1].Replace("mA", ""));
+								double tmpCurr = double.Parse(nameValue[1].Replace("mA", ""));
 								if (tmpCurr >= Discharge_curLow && tmpCurr <= Discharge_curHigh)
 								{
-									ShowMessageTestLogInfo(true, County[0], County[1]);
+									ShowMessageTestLogInfo(true, nameValue[0], nameValue[1]);
 								}
 								else
 								{
-									ShowMessageTestLogInfo(false, County[0], County[1]);
+									ShowMessageTestLogInfo(false, nameValue[0], nameValue[1]);
 								}
 							}
 						}
@@ -2507,32 +2506,32 @@ namespace UwbTest.ViewModels
 						var TestData = ReceiveStrData[i].Split(',');
 						foreach (var Data in TestData)
 						{
-							var County = Data.Split('=');
-							if (County[0].Equals("Distance"))
+							var nameValue = Data.Split('=');
+							if (nameValue[0].Equals("Distance"))
 							{
 								// For "Distance=95cm" the value 95 is compared; for "RSSI=-75dbm"
 								// the value -75 is compared with the RSSI window.
-								double tmpDistance = double.Parse(County[1].Replace("cm", ""));
+								double tmpDistance = double.Parse(nameValue[1].Replace("cm", ""));
 								if (tmpDistance >= DistanceLow && tmpDistance <= DistanceHigh)
 								{
-									ShowMessageTestLogInfo(true, County[0], County[1]);
+									ShowMessageTestLogInfo(true, nameValue[0], nameValue[1]);
 								}
 								else
 								{
-									ShowMessageTestLogInfo(false, County[0], County[1]);
+									ShowMessageTestLogInfo(false, nameValue[0], nameValue[1]);
 								}
 							}
 
-							if (County[0].Equals("RSSI"))
+							if (nameValue[0].Equals("RSSI"))
 							{
-								double tmpRSSI = double.Parse(County[1].Replace("dbm", ""));
+								double tmpRSSI = double.Parse(nameValue[1].Replace("dbm", ""));
                                 if (tmpRSSI >= RSSILow && tmpRSSI <= RSSIHigh)
 								{
-									ShowMessageTestLogInfo(true, County[0], County[1]);
+									ShowMessageTestLogInfo(true, nameValue[0], nameValue[1]);
 								}
 								else
 								{
-									ShowMessageTestLogInfo(false, County[0], County[1]);
+									ShowMessageTestLogInfo(false, nameValue[0], nameValue[1]);
 								}
 							}
 						}
@@ -2543,8 +2542,8 @@ namespace UwbTest.ViewModels
 					if (ReceiveStrData[i].Contains("tag=") && ReceiveStrData[i].Contains("anchor="))
 					{
 						// The whole tag/anchor line is logged as OK under the PANID label.
-						var County = ReceiveStrData[i];
-						ShowMessageTestLogInfo(true, "PANID", County);
+						var panId = ReceiveStrData[i];
+						ShowMessageTestLogInfo(true, "PANID", panId);
 
                         TestContentInfos.Where(x => x.TestStatus.Equals("待发送")).FirstOrDefault().TestStatus = "已发送";
 						UpdateSendData();
@@ -2553,16 +2552,16 @@ namespace UwbTest.ViewModels
 					{
 						// For "Acceleration=0.98g" the value 0.98 is compared with the
 						// acceleration window.
-						var County = ReceiveStrData[i].Split('=')[1];
+						var acceleration = ReceiveStrData[i].Split('=')[1];
 
-						double tmpAcceleration = double.Parse(County.Replace("g", ""));
+						double tmpAcceleration = double.Parse(acceleration.Replace("g", ""));
                         if (tmpAcceleration >= AccelerationLow && tmpAcceleration <= AccelerationHigh)
 						{
-							ShowMessageTestLogInfo(true, "Acceleration", County);
+							ShowMessageTestLogInfo(true, "Acceleration", acceleration);
 						}
 						else
 						{
-							ShowMessageTestLogInfo(false, "Acceleration", County);
+							ShowMessageTestLogInfo(false, "Acceleration", acceleration);
 						}
 
 						TestContentInfos.Where(x => x.TestStatus.Equals("待发送")).FirstOrDefault().TestStatus = "已发送";
