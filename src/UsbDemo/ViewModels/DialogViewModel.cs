@@ -15,7 +15,7 @@ namespace UsbDemo.ViewModels
 {
     public class DialogViewModel : BindableBase, IDialogAware
     {
-        private string messagem;
+        private string message;
 
         private Brush brushChange;
 
@@ -25,7 +25,7 @@ namespace UsbDemo.ViewModels
         {
         }
 
-        public string Message { get => messagem; set { messagem = value; RaisePropertyChanged(); } }
+        public string Message { get => message; set { message = value; RaisePropertyChanged(); } }
 
         public Brush BrushChange { get => brushChange; set { brushChange = value; RaisePropertyChanged(); } }
 

@@ -55,8 +55,8 @@ namespace UsbDemo.ViewModels
         }
 
         /// <summary>
-        /// Accumulates the hex text of the bytes read during one Serial_Received call; it is
-        /// emptied after the received data has been logged.
+        /// Accumulates the ASCII text read by Serial_Received until a CRLF-ended reply is complete;
+        /// it is emptied once the reply has been logged and taken for parsing.
         /// </summary>
         string StrReceiveData = string.Empty;
         /// <summary>
@@ -734,8 +734,7 @@ namespace UsbDemo.ViewModels
             using FileStream fileStream = new FileStream(FilePath, FileMode.Open, FileAccess.Read);
             using BinaryReader TestFileHeader = new BinaryReader(fileStream);
             int length = (int)fileStream.Length;
-            byte[] buffer = new byte[length];
-            buffer = TestFileHeader.ReadBytes(length);
+            byte[] buffer = TestFileHeader.ReadBytes(length);
             if (buffer.Length < 4) return false;
             string strFileHeader = string.Empty;
             // Concatenates the four bytes as uppercase two-digit hex without separators; for
@@ -1717,20 +1716,20 @@ namespace UsbDemo.ViewModels
                 // Sends one packet per call: the first UpdateData still in "未发送". It updates the
                 // progress first, marks the packet "待发送" and writes it. The call returns without
                 // effect when the port is closed or nothing is left to send.
-                UpdateData firsteData = UpdateDataList.Where(x => x.SendFlag.Equals("未发送")).FirstOrDefault();
-                if (firsteData == null)
+                UpdateData firstData = UpdateDataList.Where(x => x.SendFlag.Equals("未发送")).FirstOrDefault();
+                if (firstData == null)
                 {
                     return;
                 }
                 // Progress is the share of packets already in "已发送", rounded to two decimals and
                 // scaled. With 3 of 8 sent, 0.375 rounds to 0.38, and the bar shows 38.
-                double i = UpdateDataList.Where(x => x.SendFlag.Equals("已发送")).ToList().Count;
-                double j = UpdateDataList.Count;
-                double result = Math.Round((float)i / j, 2) * 100;
+                double sentCount = UpdateDataList.Where(x => x.SendFlag.Equals("已发送")).ToList().Count;
+                double totalCount = UpdateDataList.Count;
+                double result = Math.Round((float)sentCount / totalCount, 2) * 100;
                 ProgressBarValue = (int)result;
                 DoEvents();
-                byte[] bSendData = firsteData.BarraySendData;
-                firsteData.SendFlag = "待发送";
+                byte[] bSendData = firstData.BarraySendData;
+                firstData.SendFlag = "待发送";
                 try
                 {
                     // A failed write is treated as a lost device: the bar is hidden, an error box
@@ -1820,8 +1819,8 @@ namespace UsbDemo.ViewModels
                 // it into "NAK". One trailing CR LF is then removed.
                 if (!string.IsNullOrEmpty(StrData))
                 {
-                    if (StrData.Contains(((char)6))) StrData = "ACK";
-                    if (StrData.Contains(((char)21)) && !StrData.Contains(((char)24))) StrData = "NAK";
+                    if (StrData.Contains((char)6)) StrData = "ACK";
+                    if (StrData.Contains((char)21) && !StrData.Contains((char)24)) StrData = "NAK";
                     if (StrData.Length >= 2 && StrData.Substring(StrData.Length - 2, 2).Equals("\r\n"))
                         StrData = StrData.Substring(0, StrData.Length - 2);
                 }
